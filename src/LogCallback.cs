@@ -1,0 +1,3 @@
+namespace Intel.Tools {
+	public delegate void LogCallback(string message);
+}
