@@ -17,7 +17,6 @@ namespace Intel.Tools.DeviceManager {
 		public static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 		public static readonly DEVPROPKEY DEVPKEY_Device_DriverProvider = new DEVPROPKEY { fmtid = new Guid("a8b865dd-2e3d-4094-ad97-e593a70c75d6"), pid = 9 };
 
-		[StructLayout(LayoutKind.Sequential)]
 		public struct SP_DEVINFO_DATA {
 			public uint cbSize;
 			public Guid ClassGuid;
@@ -25,7 +24,6 @@ namespace Intel.Tools.DeviceManager {
 			public IntPtr Reserved;
 		}
 
-		[StructLayout(LayoutKind.Sequential)]
 		public struct DEVPROPKEY {
 			public Guid fmtid;
 			public uint pid;

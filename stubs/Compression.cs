@@ -19,8 +19,7 @@ namespace Microsoft.Deployment.Compression.Cab {
 
 		public void Unpack(string destDirectory, EventHandler<ArchiveProgressEventArgs> progressHandler)
 		{
-			ProcessStartInfo startInfo = new ProcessStartInfo("gcab") { UseShellExecute = false };
-			startInfo.Arguments = string.Format("-x -C \"{0}\" \"{1}\"", destDirectory, path);
+			ProcessStartInfo startInfo = new ProcessStartInfo("gcab", "-x -C \"" + destDirectory + "\" \"" + path + "\"") { UseShellExecute = false };
 			using (Process gcab = Process.Start(startInfo)) {
 				gcab.WaitForExit();
 				if (gcab.ExitCode != 0) {

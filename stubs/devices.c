@@ -1,7 +1,5 @@
-/* Stand-in for the Windows device API (setupapi.dll, cfgmgr32.dll, newdev.dll) that NativeMethods
-   calls. It serves the device table in the file that $DEVICES names, one device a line:
-   hardware IDs (comma-separated)|description|friendly name|provider|config flags|driver|problem code
-   A failure sets errno to the Win32 error code, which Mono hands to Marshal.GetLastWin32Error. */
+/* Stand-in for the Windows device API (setupapi.dll, cfgmgr32.dll, newdev.dll) that NativeMethods calls,
+   over the device table in the file that $DEVICES names. A failure sets errno to the Win32 code. */
 #define _DEFAULT_SOURCE
 #include <errno.h>
 #include <iconv.h>
@@ -21,8 +19,6 @@
 
 enum { IDS, DESCRIPTION, FRIENDLY_NAME, PROVIDER, CONFIG_FLAGS, DRIVER, PROBLEM, FIELDS };
 typedef struct { uint32_t cbSize; uint8_t classGuid[16]; uint32_t devInst; void *reserved; } SP_DEVINFO_DATA;
-typedef struct { uint8_t fmtid[16]; uint32_t pid; } DEVPROPKEY;
-static const DEVPROPKEY DEVPKEY_Device_DriverProvider = { { 0xdd, 0x65, 0xb8, 0xa8, 0x3d, 0x2e, 0x94, 0x40, 0xad, 0x97, 0xe5, 0x93, 0xa7, 0x0c, 0x75, 0xd6 }, 9 };
 
 static char devices[256][FIELDS][512];
 static unsigned count;
@@ -145,9 +141,10 @@ int SetupDiGetDeviceRegistryPropertyW(void *set, SP_DEVINFO_DATA *data, uint32_t
 	return fail(ERROR_INVALID_DATA);
 }
 
-int SetupDiGetDevicePropertyW(void *set, SP_DEVINFO_DATA *data, const DEVPROPKEY *key, uint32_t *type, uint8_t *buffer, uint32_t size, uint32_t *required, uint32_t flags)
+/* The key's pid follows its 16-byte GUID; 9 is DEVPKEY_Device_DriverProvider's. */
+int SetupDiGetDevicePropertyW(void *set, SP_DEVINFO_DATA *data, const uint32_t *key, uint32_t *type, uint8_t *buffer, uint32_t size, uint32_t *required, uint32_t flags)
 {
-	if (memcmp(key, &DEVPKEY_Device_DriverProvider, sizeof *key)) return fail(ERROR_NOT_FOUND);
+	if (key[4] != 9) return fail(ERROR_NOT_FOUND);
 	return property(devices[data->devInst][PROVIDER], 0, buffer, size, required);
 }
 
