@@ -56,7 +56,7 @@ namespace Intel.Deployment.ChipsetWiX {
 					Log.WriteLine("Device list acquired.");
 					infInstallCAD = GetDriverCustomActionData(session, deviceList);
 				}
-				if (infInstallCAD.Count <= 1) // one key is always set for the temporary folder, which is why we have this test
+				if (properties.InstallDrivers && infInstallCAD.Count <= 1) // with drivers, one key is always set for the temporary folder, which is why we have this test
 				{
 					Log.WriteLine("Nothing to install");
 					string temporaryFolder = infInstallCAD[cad_TemporaryFolder];
@@ -391,7 +391,7 @@ namespace Intel.Deployment.ChipsetWiX {
 		{
 			int count = 0;
 			string temporaryFolder = temporaryFolderBase + "-" + count;
-			if (Directory.Exists(temporaryFolderBase)) {
+			if (Directory.Exists(temporaryFolder)) {
 				// Stopping at int.MaxValue keeps ++count from overflowing.
 				while (Directory.Exists(temporaryFolder) && count != int.MaxValue) {
 					temporaryFolder = temporaryFolderBase + "-" + ++count;

@@ -148,9 +148,7 @@ namespace Tests {
 			Assert.True(defaults.InstallDrivers && !defaults.Overall && !defaults.HasDriverSource);
 			Assert.Empty(defaults.InfExclude.Concat(defaults.IgnoreDeviceIds));
 			Assert.Equal("devcon 60", defaults.DevConPath + " " + defaults.DevConTimeout);
-			Properties set = new Properties(new CustomActionData { { "IIF_MSI_SWITCHES", "-NODRV -DevConTimeout 5" } });
-			Assert.False(set.InstallDrivers);
-			Assert.Equal(5, set.DevConTimeout);
+			Assert.Equal(5, new Properties(new CustomActionData { { "IIF_MSI_SWITCHES", "-DEVCONTIMEOUT 5" } }).DevConTimeout);
 		}
 
 		[Fact]
@@ -236,6 +234,25 @@ namespace Tests {
 			Assert.Equal(1, Logged("DevCon failed with exit code 2"));
 			Assert.Equal(1, Logged("Win32Exception"));
 			Assert.Equal("0", Problems);
+		}
+
+		[Fact]
+		public void PrepareInstallSkipsATemporaryFolderLeftBehind()
+		{
+			Devices = Lpc + "|LPC|||||28";
+			WriteInf("lpc.inf", Lpc);
+			PackCab();
+			Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), productCode + "-0"));
+			Assert.Equal(Path.Combine(Path.GetTempPath(), productCode + "-1"), Prepare("")["TemporaryFolder"]);
+		}
+
+		[Fact]
+		public void PrepareInstallWithNodrvSchedulesNothing()
+		{
+			Devices = Lpc + "|LPC|||||28";
+			Session session = Immediate("-nodrv");
+			Assert.Equal(ActionResult.Success, CustomActions.PrepareInstall(session));
+			Assert.Empty(session.DeferredActions);
 		}
 	}
 }
