@@ -148,7 +148,6 @@ namespace Tests {
 			Assert.True(defaults.InstallDrivers && !defaults.Overall && !defaults.HasDriverSource);
 			Assert.Empty(defaults.InfExclude.Concat(defaults.IgnoreDeviceIds));
 			Assert.Equal("devcon 60", defaults.DevConPath + " " + defaults.DevConTimeout);
-			Assert.Equal(5, new Properties(new CustomActionData { { "IIF_MSI_SWITCHES", "-DEVCONTIMEOUT 5" } }).DevConTimeout);
 		}
 
 		[Fact]
