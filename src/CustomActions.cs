@@ -307,10 +307,14 @@ namespace Intel.Deployment.ChipsetWiX {
 		public static ActionResult InstallDriversCheckReboot(Session session) {
 			try {
 				//need to check the registry if any of the Driver install required a reboot
-				var rebootneeded = (Registry.LocalMachine.OpenSubKey("Software", false)?.OpenSubKey("Intel")?.OpenSubKey("InfInst")?.GetValue("RebootRequired", bool.FalseString) as string) ?? bool.FalseString;
+				using (RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey("Software", false))
+				using (RegistryKey vendorKey = softwareKey?.OpenSubKey("Intel"))
+				using (RegistryKey key = vendorKey?.OpenSubKey("InfInst")) {
+					var rebootneeded = (key?.GetValue("RebootRequired", bool.FalseString) as string) ?? bool.FalseString;
 
-				//now set the needReboot state
-				session.SetMode(InstallRunMode.RebootAtEnd, bool.Parse(rebootneeded));
+					//now set the needReboot state
+					session.SetMode(InstallRunMode.RebootAtEnd, bool.Parse(rebootneeded));
+				}
 			}
 			catch (Exception exception)
 			{
