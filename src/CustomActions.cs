@@ -332,10 +332,10 @@ namespace Intel.Deployment.ChipsetWiX {
 		{
 			Log.Initialize(new LogCallback(session.Log), Prefix_LogInstallFailures, true);
 			string intelDevice = "Intel Device";
-			string brandingFailureMatchString = "'{0}' Description: '{1}'";
-			string brandingFailureRejectString = "'{0}' Description: '{1}' Friendly Name: '{2}'";
-			string driverFailureAcceptString = "'{0}' Description: '{1}' Provider: '{2}' ConfigFlags: '{3}' Driver: '{4}'";
-			string driverFailureRejectString = "'{0}' Friendly Name: '{1}' Provider: '{2}' ConfigFlags: '{3}' Driver: '{4}'";
+			string brandingFailureDescriptionString = "'{0}' Description: '{1}'";
+			string brandingFailureFriendlyNameString = "'{0}' Description: '{1}' Friendly Name: '{2}'";
+			string driverFailureDescriptionString = "'{0}' Description: '{1}' Provider: '{2}' ConfigFlags: '{3}' Driver: '{4}'";
+			string driverFailureFriendlyNameString = "'{0}' Friendly Name: '{1}' Provider: '{2}' ConfigFlags: '{3}' Driver: '{4}'";
 			try {
 				Log.WriteLine(ActionBegin);
 				using (DeviceList deviceList = Device.GetList()) {
@@ -353,11 +353,11 @@ namespace Intel.Deployment.ChipsetWiX {
 							// names is logged once.
 							if (device.Description == intelDevice)
 							{
-								Log.WriteException(string.Format(brandingFailureMatchString, device.SimpleHardwareID, device.Description));
+								Log.WriteException(string.Format(brandingFailureDescriptionString, device.SimpleHardwareID, device.Description));
 							}
 							else if (device.FriendlyName == intelDevice)
 							{
-								Log.WriteException(string.Format(brandingFailureRejectString, device.SimpleHardwareID, device.Description, device.FriendlyName));
+								Log.WriteException(string.Format(brandingFailureFriendlyNameString, device.SimpleHardwareID, device.Description, device.FriendlyName));
 							}
 						}
 					}
@@ -372,11 +372,11 @@ namespace Intel.Deployment.ChipsetWiX {
 								// device instead.
 								if (!string.IsNullOrWhiteSpace(device.Description))
 								{
-									Log.WriteException(string.Format(driverFailureAcceptString, device.SimpleHardwareID, device.Description, device.Provider, device.ConfigFlags, device.Driver));
+									Log.WriteException(string.Format(driverFailureDescriptionString, device.SimpleHardwareID, device.Description, device.Provider, device.ConfigFlags, device.Driver));
 								}
 								else
 								{
-									Log.WriteException(string.Format(driverFailureRejectString, device.SimpleHardwareID, device.FriendlyName, device.Provider, device.ConfigFlags, device.Driver));
+									Log.WriteException(string.Format(driverFailureFriendlyNameString, device.SimpleHardwareID, device.FriendlyName, device.Provider, device.ConfigFlags, device.Driver));
 								}
 							}
 						}
