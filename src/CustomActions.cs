@@ -174,14 +174,14 @@ namespace Intel.Deployment.ChipsetWiX {
 			string driversFolder = GetDriversFolder(tempFolder);
 			string sourceDir = session["SourceDir"];
 			string driversCabFile = "NullDrivers.cab";
-			string driversCabFileN = Path.Combine(sourceDir, driversCabFile);
+			string driversCabPath = Path.Combine(sourceDir, driversCabFile);
 
-			if (File.Exists(driversCabFileN)) {
-				Log.WriteLine("Drivers cab file found: " + driversCabFileN);
-				Log.WriteLine("Extracting driver files from cab: " + driversCabFileN);
-				new CabInfo(driversCabFileN).Unpack(driversFolder, UnpackProgress);
+			if (File.Exists(driversCabPath)) {
+				Log.WriteLine("Drivers cab file found: " + driversCabPath);
+				Log.WriteLine("Extracting driver files from cab: " + driversCabPath);
+				new CabInfo(driversCabPath).Unpack(driversFolder, UnpackProgress);
 			} else {
-				throw new FileNotFoundException("Drivers cab file not found: " + driversCabFileN);
+				throw new FileNotFoundException("Drivers cab file not found: " + driversCabPath);
 			}
 			// The catalog is copied next to the extracted drivers, overwriting any file of the
 			// same name. This happens only on the cab path.
