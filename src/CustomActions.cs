@@ -118,7 +118,7 @@ namespace Intel.Deployment.ChipsetWiX {
 			if (Properties.Current.InstallDrivers) {
 				// The folder is named after the product code with a numeric suffix under %TEMP%,
 				// such as "<ProductCode>-0".
-				string temporaryFolder = CreateTemporaryFolder(Path.Combine(Path.GetTempPath(), (string)session["ProductCode"]));
+				string temporaryFolder = CreateTemporaryFolder(Path.Combine(Path.GetTempPath(), session["ProductCode"]));
 				var srcInfFiles = Directory.GetFiles(Properties.Current.HasDriverSource? Properties.Current.DriverSource :  ExtractDrivers(session, temporaryFolder), "*.inf", SearchOption.AllDirectories);
 				// The folder is recorded even when DriverSource is used and nothing is extracted.
 				// This gives both the empty case and InstallDrivers a folder to delete.
