@@ -130,7 +130,7 @@ namespace Intel.Deployment.ChipsetWiX {
 					// Exclusion is a case-insensitive substring match on the file name. Empty
 					// entries are skipped because Contains("") is true and would exclude every
 					// INF.
-					if (Properties.Current.InfExclude.Any(excludedInfs => !String.IsNullOrEmpty(excludedInfs) && (infFileName.ToLower().Contains(excludedInfs.ToLower())))) {
+					if (Properties.Current.InfExclude.Any(excludedInf => !String.IsNullOrEmpty(excludedInf) && (infFileName.ToLower().Contains(excludedInf.ToLower())))) {
 						Log.WriteLine("'exclude' switch set, ignoring: " + infFileName );
 					} else {
 						infFiles.Add(infFile);
